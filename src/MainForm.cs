@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -102,9 +103,10 @@ public class MainForm : Form
         devCard.Controls.Add(devTitle);
 
         var device = HardwareFingerprint.Collect();
-        // Both Windows 10 and Windows 11 report a kernel version of "10.0", so the first branch
-        // catches both and the "11.0" branch is reached only by a string that lacks "10.0".
-        string winVer = device.OsVersion.Contains("10.0") ? "Windows 10" : device.OsVersion.Contains("11.0") ? "Windows 11" : "Windows";
+        // Both Windows 10 and Windows 11 report a kernel version of "10.0"; Windows 11 is told apart
+        // by its build number, which starts at 22000.
+        string build = Regex.Match(device.OsVersion, @"10\.0\.(\d+)").Groups[1].Value;
+        string winVer = int.TryParse(build, out int b) && b >= 22000 ? "Windows 11" : device.OsVersion.Contains("10.0") ? "Windows 10" : device.OsVersion.Contains("11.0") ? "Windows 11" : "Windows";
         AddTile(devCard, "Имя ПК", device.PcName, 12, 34, 196, 40);
         AddTile(devCard, "Пользователь", device.OsUser, 220, 34, 196, 40);
         AddTile(devCard, "ОС", winVer, 12, 80, 196, 40);
